@@ -583,6 +583,8 @@ namespace AxDartSock
 		#endregion
 	}
 	#region Delegates and Event-Argument Classes
+	public delegate void _ITcpEvents_ErrorEventHandler(object sender, _ITcpEvents_ErrorEvent e);
+
 	/// <summary>
 	/// Carries the Error event's data as public fields. It does not derive from EventArgs, so
 	/// handlers use _ITcpEvents_ErrorEventHandler.
