@@ -211,6 +211,7 @@ namespace Tests
 			AxTcp second = Host.Create();
 			second.Socket = ax.Socket;
 			Assert.Equal(StateConstants.Closed, ax.CtlState);
+			Assert.Equal(0, ax.Socket);
 			object data = "moved", reply = new byte[5];
 			second.Send(ref data);
 			second.Fill(ref reply);
