@@ -376,10 +376,9 @@ namespace AxDartSock
 			// four-argument overload, this goes through MethodInfo.Invoke, so an error raised by
 			// the control reaches the caller wrapped in a TargetInvocationException.
 			object[] _p = new Object[]{ remoteName, remotePort, "", 0 };
-			System.Type type =  typeof(ITcp);
 			// GetMethod by name alone needs ITcp to declare exactly one Connect. A second overload
 			// there would make this throw AmbiguousMatchException.
-			System.Reflection.MethodInfo methInfo = type.GetMethod("Connect");
+			System.Reflection.MethodInfo methInfo = typeof(ITcp).GetMethod("Connect");
 			methInfo.Invoke(ocx, _p);
 		}
 
@@ -401,12 +400,11 @@ namespace AxDartSock
 			// Defaults are limitCount 0 and urgent false. As with Connect, control errors arrive
 			// wrapped in TargetInvocationException.
 			object[] _p = new Object[]{ data, 0, false };
-			System.Type type =  typeof(ITcp);
-			System.Reflection.MethodInfo methInfo = type.GetMethod("Send");
+			System.Reflection.MethodInfo methInfo = typeof(ITcp).GetMethod("Send");
 			int _retVal = (int)methInfo.Invoke(ocx, _p);
 			// Invoke writes the ref parameter's new value back into slot 0 of the argument array.
 			// Copying it out is what hands the control's updated data back to the caller.
-			data = (System.Object)_p[0];
+			data = _p[0];
 			return _retVal;
 		}
 
@@ -417,24 +415,21 @@ namespace AxDartSock
 		{
 			if (ocx == null) 
 				throw new AxHost.InvalidActiveXStateException("Send", AxHost.ActiveXInvokeKind.MethodInvoke); 
-			int _retVal = ocx.Send(ref data, limitCount, urgent);
-			return _retVal;
+			return ocx.Send(ref data, limitCount, urgent);
 		}
 
 		public virtual int Receive(ref System.Object data)
 		{
 			if (ocx == null) 
 				throw new AxHost.InvalidActiveXStateException("Receive", AxHost.ActiveXInvokeKind.MethodInvoke); 
-			int _retVal = ocx.Receive(ref data);
-			return _retVal;
+			return ocx.Receive(ref data);
 		}
 
 		public virtual int Fill(ref System.Object data)
 		{
 			if (ocx == null) 
 				throw new AxHost.InvalidActiveXStateException("Fill", AxHost.ActiveXInvokeKind.MethodInvoke); 
-			int _retVal = ocx.Fill(ref data);
-			return _retVal;
+			return ocx.Fill(ref data);
 		}
 
 		/// <summary>
@@ -444,8 +439,7 @@ namespace AxDartSock
 		{
 			if (ocx == null) 
 				throw new AxHost.InvalidActiveXStateException("Search", AxHost.ActiveXInvokeKind.MethodInvoke); 
-			int _retVal = ocx.Search(ref data, ref token);
-			return _retVal;
+			return ocx.Search(ref data, ref token);
 		}
 
 		public virtual void Close()
@@ -470,8 +464,7 @@ namespace AxDartSock
 			// nothing. Send and receive tracing are passed as false and both prompts as empty
 			// strings.
 			object[] _p = new Object[]{ System.Reflection.Missing.Value, false, false, "", "" };
-			System.Type type =  typeof(ITcp);
-			System.Reflection.MethodInfo methInfo = type.GetMethod("Trace");
+			System.Reflection.MethodInfo methInfo = typeof(ITcp).GetMethod("Trace");
 			methInfo.Invoke(ocx, _p);
 		}
 
@@ -495,8 +488,7 @@ namespace AxDartSock
 				throw new AxHost.InvalidActiveXStateException("AdvancedTrace", AxHost.ActiveXInvokeKind.MethodInvoke); 
 			// Same defaults as Trace(), plus displayIP and displayTime passed as false.
 			object[] _p = new Object[]{ System.Reflection.Missing.Value, false, false, "", "", false, false };
-			System.Type type =  typeof(ITcp);
-			System.Reflection.MethodInfo methInfo = type.GetMethod("AdvancedTrace");
+			System.Reflection.MethodInfo methInfo = typeof(ITcp).GetMethod("AdvancedTrace");
 			methInfo.Invoke(ocx, _p);
 		}
 
@@ -624,8 +616,7 @@ namespace AxDartSock
 		/// </summary>
 		public virtual void State()
 		{
-			System.EventArgs e = new System.EventArgs();
-			parent.RaiseOnStateEvent(parent, e);
+			parent.RaiseOnStateEvent(parent, new System.EventArgs());
 		}
 
 		/// <summary>
@@ -634,20 +625,17 @@ namespace AxDartSock
 		/// </summary>
 		public virtual void Error(DartSock.ErrorConstants number, string description)
 		{
-			_ITcpEvents_ErrorEvent e = new _ITcpEvents_ErrorEvent(number, description);
-			parent.RaiseOnError(parent, e);
+			parent.RaiseOnError(parent, new _ITcpEvents_ErrorEvent(number, description));
 		}
 
 		public virtual void Receive()
 		{
-			System.EventArgs e = new System.EventArgs();
-			parent.RaiseOnReceiveEvent(parent, e);
+			parent.RaiseOnReceiveEvent(parent, new System.EventArgs());
 		}
 
 		public virtual void Send()
 		{
-			System.EventArgs e = new System.EventArgs();
-			parent.RaiseOnSendEvent(parent, e);
+			parent.RaiseOnSendEvent(parent, new System.EventArgs());
 		}
 
 	}
