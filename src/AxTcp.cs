@@ -375,11 +375,11 @@ namespace AxDartSock
 			// Omitted arguments are sent as an empty local name and local port 0. Unlike the
 			// four-argument overload, this goes through MethodInfo.Invoke, so an error raised by
 			// the control reaches the caller wrapped in a TargetInvocationException.
-			object[] _p = new Object[]{ remoteName, remotePort, "", 0 };
+			object[] args = new Object[]{ remoteName, remotePort, "", 0 };
 			// GetMethod by name alone needs ITcp to declare exactly one Connect. A second overload
 			// there would make this throw AmbiguousMatchException.
 			System.Reflection.MethodInfo methInfo = typeof(ITcp).GetMethod("Connect");
-			methInfo.Invoke(ocx, _p);
+			methInfo.Invoke(ocx, args);
 		}
 
 		public virtual void Connect(System.String remoteName, int remotePort, System.String localName, int localPort)
@@ -399,13 +399,13 @@ namespace AxDartSock
 				throw new AxHost.InvalidActiveXStateException("Send", AxHost.ActiveXInvokeKind.MethodInvoke); 
 			// Defaults are limitCount 0 and urgent false. As with Connect, control errors arrive
 			// wrapped in TargetInvocationException.
-			object[] _p = new Object[]{ data, 0, false };
+			object[] args = new Object[]{ data, 0, false };
 			System.Reflection.MethodInfo methInfo = typeof(ITcp).GetMethod("Send");
-			int _retVal = (int)methInfo.Invoke(ocx, _p);
+			int result = (int)methInfo.Invoke(ocx, args);
 			// Invoke writes the ref parameter's new value back into slot 0 of the argument array.
 			// Copying it out is what hands the control's updated data back to the caller.
-			data = _p[0];
-			return _retVal;
+			data = args[0];
+			return result;
 		}
 
 		/// <summary>
@@ -463,9 +463,9 @@ namespace AxDartSock
 			// Missing.Value marks the result argument as omitted, so this overload returns
 			// nothing. Send and receive tracing are passed as false and both prompts as empty
 			// strings.
-			object[] _p = new Object[]{ System.Reflection.Missing.Value, false, false, "", "" };
+			object[] args = new Object[]{ System.Reflection.Missing.Value, false, false, "", "" };
 			System.Reflection.MethodInfo methInfo = typeof(ITcp).GetMethod("Trace");
-			methInfo.Invoke(ocx, _p);
+			methInfo.Invoke(ocx, args);
 		}
 
 		public virtual void Trace(ref System.Object result, bool send, bool receive, System.String sendPrompt, System.String receivePrompt)
@@ -487,9 +487,9 @@ namespace AxDartSock
 			if (ocx == null) 
 				throw new AxHost.InvalidActiveXStateException("AdvancedTrace", AxHost.ActiveXInvokeKind.MethodInvoke); 
 			// Same defaults as Trace(), plus displayIP and displayTime passed as false.
-			object[] _p = new Object[]{ System.Reflection.Missing.Value, false, false, "", "", false, false };
+			object[] args = new Object[]{ System.Reflection.Missing.Value, false, false, "", "", false, false };
 			System.Reflection.MethodInfo methInfo = typeof(ITcp).GetMethod("AdvancedTrace");
-			methInfo.Invoke(ocx, _p);
+			methInfo.Invoke(ocx, args);
 		}
 
 		public virtual void AdvancedTrace(ref System.Object result, bool send, bool receive, System.String sendPrompt, System.String receivePrompt, bool displayIP, bool displayTime)
