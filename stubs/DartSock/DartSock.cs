@@ -371,7 +371,7 @@ namespace DartSock
 				SocketException error = e as SocketException;
 				holder.Release();
 				s.Close();
-				holder.Raise(sink => sink.Error((ErrorConstants)(error == null ? (int)ErrorConstants.ConnectionReset : error.ErrorCode), e.Message));
+				holder.Raise(sink => sink.Error(error == null ? ErrorConstants.ConnectionReset : (ErrorConstants)error.ErrorCode, e.Message));
 				return;
 			}
 			lock (Gate)
